@@ -190,7 +190,7 @@ class AppMain : ApplicationContext {
                         S.SeenUpdate = r.Info.Version; S.Save();
                         tray.ShowBalloonTip(6000, "ギミックタイマー", "新しい版 " + r.Info.Version + " があります（ウィンドウの「更新」）", ToolTipIcon.Info);
                     }
-                } else if (r.State == UpdateResult.Kind.UpToDate) {
+                } else if (r.State == UpdateResult.Kind.None) {
                     UpdateStatus = "最新です（1.14.1）";
                     if (manual) Notify("いまの版が最新です（1.14.1）。");
                 } else {

@@ -68,7 +68,7 @@ class GuideForm : Form
 
         var lv = new ListView
         {
-            View = View.Details,
+            View = System.Windows.Forms.View.Details,
             FullRowSelect = true,
             HeaderStyle = ColumnHeaderStyle.Nonclickable,
             MultiSelect = false,
