@@ -12,7 +12,8 @@ class Hotkeys : NativeWindow, IDisposable
     public Hotkeys()
     {
         // A message-only handle is enough here; WM_HOTKEY is delivered to it.
-        CreateHandle(new CreateParams());
+        // The caption is set because Mono refuses a null one.
+        CreateHandle(new CreateParams { Caption = "" });
     }
 
     /// <summary>"Ctrl+Shift+F10" を RegisterHotKey の引数に。空なら false。</summary>
@@ -86,6 +87,7 @@ class Hotkeys : NativeWindow, IDisposable
     {
         // Hotkeys are released before the handle they are bound to is destroyed.
         UnregisterAll();
-        DestroyHandle();
+        // Mono's DestroyHandle throws for a window that is not a control; the handle then goes with the process.
+        try { DestroyHandle(); } catch (InvalidCastException) { }
     }
 }
