@@ -30,6 +30,9 @@ static class Env
         return app;
     }
 
+    /// <summary>The line under the countdown (the controller's message while it lasts).</summary>
+    public static string Hint(AppMain app) { int d; return app.Ctrl.Render(out d).Hint; }
+
     /// <summary>Pumps messages (results come back through AppMain.Invoke) until done or the time is up.</summary>
     public static bool Pump(Func<bool> done, int ms = 5000)
     {

@@ -7,7 +7,6 @@ using Xunit;
 
 public class OverlayTests
 {
-    static string Hint(AppMain app) { int d; return app.Ctrl.Render(out d).Hint; }
     static Control Named(Control o, string name) { return o.Controls.Find(name, false).Single(); }
     static Control Texted(Control o, string text) { return o.Controls.Cast<Control>().Single(c => c.Text == text); }
     /// <summary>マウスの出来事を、Windows が送るときと同じ On… から起こす</summary>
@@ -48,7 +47,7 @@ public class OverlayTests
             app.S.Opacity = 1.0;
             item("表示だけ（クリックをゲームに通す）").PerformClick();
             Assert.True(Settings.Load().ClickThrough);
-            Assert.Equal("表示だけ: クリックはゲームに通ります", Hint(app));
+            Assert.Equal("表示だけ: クリックはゲームに通ります", Env.Hint(app));
             Assert.Equal(0.99, o.Opacity, 3);       // LAYERED の窓は 1 だと映らない
 
             app.OpenTool(ToolDef.Rube);
@@ -94,7 +93,7 @@ public class OverlayTests
             Assert.False(app.Ctrl.Active);
 
             ((Button)Named(o, "say:hanten")).PerformClick();
-            Assert.Equal("反転（試し聞き。部屋に入ると、仲間に届きます）", Hint(app));
+            Assert.Equal("反転（試し聞き。部屋に入ると、仲間に届きます）", Env.Hint(app));
             Assert.False(app.Ctrl.Active);
         }
         finally { app.Quit(); }

@@ -9,7 +9,6 @@ public class PartyTests
 {
     const string Refused = "リーダーの操作・音声だけ反映されます";
 
-    static string Hint(AppMain app) { int d; return app.Ctrl.Render(out d).Hint; }
     static Dictionary<string, object> Msg(params object[] kv)
     {
         var m = new Dictionary<string, object>();
@@ -65,15 +64,15 @@ public class PartyTests
             Assert.True(Env.Pump(() => b.Party.Locked));
             b.PressFromOverlay("brilliant");
             Assert.Equal(2, b.Ctrl.LocalPresses().Count);
-            Assert.Equal(Refused, Hint(b));
+            Assert.Equal(Refused, Env.Hint(b));
             b.Ctrl.Say("", 0);
             b.Party.Send(Msg("type", "press", "key", "brilliant", "local", Controller.Clock()));
-            Assert.True(Env.Pump(() => Hint(b) == Refused));
+            Assert.True(Env.Pump(() => Env.Hint(b) == Refused));
             Assert.Equal(2, a.Party.Events(a.Party.Last).Count);
 
             // 呼びかけ: 仲間に届き、送った側は 1 人に届いたと知る
             a.SpeakFromOverlay("hanten");
-            Assert.True(Env.Pump(() => b.CallsHeard == "反転" && Hint(a) == "声\u3000反転 → 1人に届けました"));
+            Assert.True(Env.Pump(() => b.CallsHeard == "反転" && Env.Hint(a) == "声\u3000反転 → 1人に届けました"));
 
             // 解散: 確かめの窓で「解散」を押すと、全員が 4410 で閉じられる
             click.Tick += delegate {
