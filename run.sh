@@ -3,5 +3,5 @@
 # installs into the per-user Programs folder and starts the installed copy. Stays until that copy quits.
 source "$(dirname "$0")/build.sh"
 start='mono bin/Debug/net48/DQXApp.exe "$@"; sleep 2
-while pgrep -f "Programs/DQXApp/DQXApp.exe" > /dev/null; do sleep 1; done'
+while pgrep -f "Programs/DQXApp/DQXApp[.]exe" > /dev/null; do sleep 1; done'
 if [ -n "${DISPLAY:-}" ]; then bash -c "$start" run "$@"; else xvfb-run -a bash -c "$start" run "$@"; fi
