@@ -86,7 +86,7 @@ class MicStream : Stream
     readonly DateTime[] markTime = new DateTime[400];
     int markCount;
     byte[] head; int headPos;
-    long total;   // 渡した総バイト数
+    long total;   // 読み手に渡る総バイト数（打ち切った分は除く）
 
     public string Open(string name = null)   // 失敗したら文。null は成功
     {
@@ -151,7 +151,8 @@ class MicStream : Stream
             queue.Enqueue(b); total += b.Length;
             // Records the total byte count and the wall time at the end of each block, for TimeAt.
             markBytes[markCount % markBytes.Length] = total; markTime[markCount % markBytes.Length] = DateTime.UtcNow; markCount++;
-            while (queue.Count > 200) queue.Dequeue();   // 約 10 秒で打ち切る
+            // 約 10 秒で打ち切る。捨てた分は読み手の位置に入らないので、total と印からも引く
+            while (queue.Count > 200) { int d = queue.Dequeue().Length; total -= d; for (int k = 0; k < markBytes.Length; k++) markBytes[k] -= d; }
             Monitor.PulseAll(gate);
         }
     }
@@ -219,6 +220,7 @@ class MicStream : Stream
             if (hdrs[i] != IntPtr.Zero) { Marshal.FreeHGlobal(hdrs[i]); hdrs[i] = IntPtr.Zero; }
             if (datas[i] != IntPtr.Zero) { Marshal.FreeHGlobal(datas[i]); datas[i] = IntPtr.Zero; }
         }
+        ready.Dispose();   // 機は閉じ、Pump も止まったので、もう誰も待たず鳴らさない
         base.Close();
     }
 

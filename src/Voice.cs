@@ -308,12 +308,14 @@ class Voice : IDisposable
             try { e.UpdateRecognizerSetting("CFGConfidenceRejectionThreshold", engineReject); }
             catch { }
             e.SetInputToAudioStream(input, new SpeechAudioFormatInfo(16000, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
-            // ManualResetEvent.Set prior to Wait is safe; no reset-after-set anywhere —
+            // ManualResetEventSlim.Set prior to Wait is safe; no reset-after-set anywhere —
             // the explicit-null pattern avoided that race (testing/03_reference.md §2 #5).
             string got = null;
             double at = -1;
             var seq = new List<string>();
-            var done = new System.Threading.ManualResetEvent(false);
+            // The slim event holds no kernel handle, so nothing is left to release, even when a late
+            // RecognizeCompleted sets it after this call has returned.
+            var done = new System.Threading.ManualResetEventSlim(false);
             // judged per command like the live path: the before/after verdict
             // must measure what a player hears (testing/03_reference.md)
             var start = strict;   // harness override
@@ -342,7 +344,7 @@ class Voice : IDisposable
             e.RecognizeAsync(RecognizeMode.Multiple);
             // The wait is capped, so a stalled engine returns whatever was gathered rather than
             // hanging.
-            done.WaitOne(TimeSpan.FromSeconds(15));
+            done.Wait(TimeSpan.FromSeconds(15));
             try { e.RecognizeAsyncCancel(); } catch { }
             startSec = at;
             keys = seq;
@@ -495,12 +497,12 @@ class Voice : IDisposable
                 e.SpeechRecognized += OnRecognized;
                 e.SpeechRecognitionRejected += (_, ev) => OnRejected(ev.Result);
                 // the played phrases end in their own silence — move on the moment the engine is done
-                var done = new System.Threading.ManualResetEvent(false);
+                var done = new System.Threading.ManualResetEventSlim(false);   // no kernel handle to release
                 e.RecognizeCompleted += (_, __) => done.Set();
                 e.SetInputToAudioStream(input,
                     new SpeechAudioFormatInfo(16000, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
                 e.RecognizeAsync(RecognizeMode.Multiple);
-                done.WaitOne(TimeSpan.FromSeconds(20));
+                done.Wait(TimeSpan.FromSeconds(20));
             }
         }
         finally { Heard -= hh; Logged -= ll; }
