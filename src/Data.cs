@@ -1,224 +1,139 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Web.Script.Serialization;
 
-/// <summary>技ひとつの定義</summary>
-class MoveDef
+/// <summary>
+/// 抽出表（JSON）をここへ読む。エンジンも描画も触らない。
+/// </summary>
+static class Data
 {
-    public string Key, Name;          // Key はファイルの id（技の種類）、Name はゲーム中の技名
-    public string Short;              // 狭い表示用の名前
-    public double FirstAt, After, Every;
-    public int MaxCount;
-    public double Effect;
-    public double Rest;
-    public List<double> Gaps = new List<double>();
     /// <summary>
-    /// For example, with Gaps [a, b, c] and GapLoop 1, intervals run a, b, c, b, c, and so on.
+    /// Reads every tool's table from dir when given, otherwise from the embedded resource named by
+    /// DataFile. The first table that fails to load throws and stops the loop, so tools after it
+    /// keep whatever they held before.
     /// </summary>
-    public int GapLoop = -1;           // >=0 なら、間隔を Gaps[GapLoop] から繰り返す
-    public List<string> Labels = new List<string>(), Tags = new List<string>(), Pics = new List<string>();
-    public List<string> StopOn = new List<string>();
-    public Dictionary<string, double[]> PicRings = new Dictionary<string, double[]>();
-    public List<KeyValuePair<string, string>> LabelIf = new List<KeyValuePair<string, string>>();
-}
-
-
-/// <summary>強さごとの技の並び</summary>
-class StrengthDef
-{
-    public string Id, Name, Note;
-    public Dictionary<string, MoveDef> Moves = new Dictionary<string, MoveDef>();
-}
-
-
-/// <summary>戦闘の打法（ルベ / デルメゼ）と、その強さの決まり</summary>
-class ToolDef
-{
-    /// <summary>読み上げをすべて開くかどうか</summary>
-    public static readonly bool CallsOn = false;
-
-    /// <summary>既定の鳴動する残り秒</summary>
-    public static readonly int[] DefaultCues = { 5, 4, 3, 2, 1, 0 };
-
-    // 読み上げる対象の名前
-    public string[] SayIds = new string[0];
-
-    public static bool SayOn(string id)
+    public static void LoadAll(string dir = null)
     {
-        // Only ids listed in PartyData.Live are spoken unless CallsOn is set.
-        return CallsOn || Array.IndexOf(PartyData.Live, id) >= 0;
+        foreach (var tool in ToolDef.All)
+        {
+            string json;
+            if (dir != null)
+                json = File.ReadAllText(Path.Combine(dir, tool.DataFile), Encoding.UTF8);
+            else
+                json = Embedded(tool.DataFile);
+            Load(tool, json);
+        }
     }
-    public static KeyValuePair<string[], string> G(string[] say, string does)   // 案内の 1 行
+
+    static string Embedded(string name)
     {
-        return new KeyValuePair<string[], string>(say, does);
+        var asm = Assembly.GetExecutingAssembly();
+        using (var s = asm.GetManifestResourceStream(name))
+        {
+            // A missing resource comes back as null rather than an exception, so it is turned into
+            // a named error here.
+            if (s == null) throw new InvalidDataException("表が見つかりません: " + name);
+            using (var r = new StreamReader(s, Encoding.UTF8)) return r.ReadToEnd();
+        }
     }
-    static string[] LiveOnly(string[] ids)      // 読み上げの対象に残す名前
+
+    /// <summary>テストから直接渡せるよう分けてある。</summary>
+    public static void Load(ToolDef tool, string json)
     {
-        return ids.Where(SayOn).ToArray();
+        var ser = new JavaScriptSerializer();
+        // The serializer yields nested Dictionary<string, object> and object[] values. Each cast
+        // below throws if the JSON has a different shape.
+        var root = (Dictionary<string, object>)ser.DeserializeObject(json);
+        var strengths = (Dictionary<string, object>)root["strengths"];
+        // Clearing first makes a reload replace the strengths instead of appending to them.
+        tool.Strengths.Clear();
+        var nameOrder = StringComparer.Ordinal;
+        // Ordinal key order keeps the strength list order the same whatever order the JSON objects
+        // arrive in.
+        foreach (var kv in Enumerable.OrderBy(strengths, k => k.Key, nameOrder))
+        {
+            var sm = (Dictionary<string, object>)kv.Value;
+            var s = new StrengthDef
+            {
+                Id = kv.Key,
+                Name = Str(sm, "name"),
+                Note = Str(sm, "note"),
+            };
+            foreach (var kv2 in (Dictionary<string, object>)sm["moves"])
+            {
+                var mm = (Dictionary<string, object>)kv2.Value;
+                var m = new MoveDef
+                {
+                    Key = kv2.Key,
+                    Name = Str(mm, "name"),
+                    Short = Str(mm, "short"),
+                    FirstAt = Num(mm, "firstAt"),
+                    After = Num(mm, "after"),
+                    Every = Num(mm, "every"),
+                    GapLoop = mm.ContainsKey("gapLoop") ? (int)Num(mm, "gapLoop") : -1,
+                    MaxCount = mm.ContainsKey("maxCount") ? (int)Num(mm, "maxCount") : 0,
+                    Effect = Num(mm, "effect"),
+                    Rest = Num(mm, "rest"),
+                };
+                m.Gaps = Nums(mm, "gaps");
+                m.Labels = Strs(mm, "labels");
+                m.Tags = Strs(mm, "tags");
+                m.Pics = Strs(mm, "pics");
+                // picRings is optional, but each entry must be an array; anything else fails the
+                // cast and throws.
+                if (mm.TryGetValue("picRings", out var pr) && pr is Dictionary<string, object> prd)
+                {
+                    foreach (var p in prd)
+                    {
+                        var arr = (object[])p.Value;
+                        var ds = new double[arr.Length];
+                        for (int i = 0; i < arr.Length; i++) ds[i] = ToD(arr[i]);
+                        m.PicRings[p.Key] = ds;
+                    }
+                }
+                m.StopOn = Strs(mm, "stopOn");
+                if (mm.TryGetValue("labelIf", out var li) && li is Dictionary<string, object> lid)
+                {
+                    // LabelIf keeps the pairs in the order the JSON dictionary enumerates them.
+                    foreach (var p in lid) m.LabelIf.Add(new KeyValuePair<string, string>(p.Key, Convert.ToString(p.Value)));
+                }
+                s.Moves[kv2.Key] = m;
+            }
+            tool.Strengths.Add(s);
+        }
     }
-    public string[] MoveKeys;          // 出現予定の計算に使う技
-    public string DataFile;            // 技の記録ファイル
-    public string NoMore;              // 予定がないときの表示
-    public string HomeName;            // ボタンに載せる名前
-    public double KeepPast;            // 過ぎた予定を残す秒
-    public double FightMax;            // 戦闘の上限（秒）
+
     /// <summary>
-    /// Infinity means the upcoming mark is always shown, and it also turns off the "このあと" hint in
-    /// Render.
+    /// Invariant culture stops a comma-decimal locale from misreading numbers such as 1.5.
     /// </summary>
-    public double ShowFrom = double.PositiveInfinity;  // 印を出す残り秒。ルベはいつ出すか決まらないので常に出す
-    public int Queue;                  // 印のそばにこれから撃つフロアを何個予告するか（0=しない）
+    static double ToD(object o) => Convert.ToDouble(o, System.Globalization.CultureInfo.InvariantCulture);
+
     /// <summary>
-    /// Tools that do not override this share the same DefaultCues array instance.
+    /// A missing or null field reads as "" for strings and 0 for numbers, so absent keys never
+    /// throw.
     /// </summary>
-    public int[] CueList = DefaultCues;// 鳴動する残り秒
-    public bool Bomb;                  // 起爆の行動を予定に入れる
-    public bool Zao;                   // 線振りで印を出す（固定の待機はない）
-    public bool NoAppear;              // 待機を抜けても印に替えない（照らす印で知らせる）
-    public bool SpeakBeeps;            // 読み上げも鳴動音も使う（読む・鳴らす）
-    /// <summary>
-    /// Passed as `after` to SpeakPlan. Scorpide uses 10, so its line must end 10 s before the item.
-    /// </summary>
-    public double SpeakAfter = 1;      // スキルのあと、発声までの最低の間
-    public List<KeyValuePair<string[], string>> Guide = new List<KeyValuePair<string[], string>>(); // 案内欄（読む呼び名 ⇒ 押す技）
-    public Dictionary<string, string> Names = new Dictionary<string, string>();   // 技ID ⇒ 表示名
-    public Dictionary<string, string> ButtonNames = new Dictionary<string, string>(); // 押すボタンの表示名
-    public Dictionary<string, string[]> Voice = new Dictionary<string, string[]>();// 技ID ⇒ 声の合図
-    public Dictionary<string, string> Speak = new Dictionary<string, string>();    // ギミックの種類 ⇒ 朗読の ID
-    public List<StrengthDef> Strengths = new List<StrengthDef>();
+    static string Str(Dictionary<string, object> m, string k) =>
+        m.TryGetValue(k, out var v) && v != null ? Convert.ToString(v) : "";
 
-    // 声で言う操作 ⇒ 聞き取る言葉
-    public static readonly Dictionary<string, string[]> CommandVoice = MakeCommandVoice();
-    static Dictionary<string, string[]> MakeCommandVoice()
-    {
-        // PartyData.Words entries replace "reset" if they use the same key.
-        var m = new Dictionary<string, string[]> { { "reset", new[] { "リセット" } } };
-        foreach (var w in PartyData.Words) m[w.Key] = w.Value;
-        return m;
-    }
-    public static readonly Dictionary<string, string> SayText = PartyData.Text;
-    /// <summary>
-    /// Each pair is { id, display name }. "off" is a valid id like any other.
-    /// </summary>
-    public static readonly string[][] CallVoices = { new[] { "e1", "女勇者" }, new[] { "off", "使わない" } };
-    public const string DefaultCallVoice = "e1";
+    static double Num(Dictionary<string, object> m, string k) =>
+        m.TryGetValue(k, out var v) && v != null ? ToD(v) : 0;
 
-    /// <summary>知っている声の ID ならそのまま、なければ既定の声</summary>
-    public static string CallVoiceId(string v)
+    static List<double> Nums(Dictionary<string, object> m, string k)
     {
-        foreach (var c in CallVoices)
-            if (c[0] == v) return v;
-        // Unknown or null ids fall back to DefaultCallVoice.
-        return DefaultCallVoice;
-    }
-    public string Title;
-    public string Id;                  // 保存に使う id
-    public string Short;               // 狭い表示用（手持ち一覧のボタン）
-    public string DefaultStrength;     // 初めて使うときの強さ
-
-    /// <summary>ルベの出現</summary>
-    public static readonly ToolDef Rube = new ToolDef
-    {
-        Id = "rube", Title = "ルベタイマー", Short = "ルベ", HomeName = "ルベタイマー", DataFile = "floors.json",
-        DefaultStrength = "3", KeepPast = 2.5, FightMax = 660,
-        SayIds = LiveOnly(PartyData.RubeIds), NoMore = "待機中", Bomb = false,
-        MoveKeys = new[] { "circle", "grand" },
-        Names = { { "circle", "サークルカラミティ" }, { "grand", "グランドカラミティ" } },
-        ButtonNames = { { "circle", "サークル" }, { "grand", "グランド" } },
-        Speak = { { "light", "p07" }, { "rain", "p06" }, { "end", "p14" } },
-        Guide =
-        {
-            G(new[] { "サークル", "サークルカラミティ" }, "サークルカラミティ"),
-            G(new[] { "グランド", "グランドカラミティ" }, "グランドカラミティ"),
-        },
-        Voice =
-        {
-            { "circle", new[] { "サークルカラミティ", "サークル" } },
-            { "grand", new[] { "グランドカラミティ", "グランド", "グラウンド" } },
-        },
-    };
-
-    /// <summary>デルメゼの起爆</summary>
-    public static readonly ToolDef Delmeze = new ToolDef
-    {
-        Id = "delmeze", Title = "デルメゼタイマー", Short = "デルメゼ", HomeName = "デルメゼタイマー", DataFile = "bombs.json",
-        DefaultStrength = "4", KeepPast = 3, FightMax = 1260,
-        ShowFrom = 10, Queue = 3, CueList = new[] { 3, 2, 1, 0 },   // 3 秒前から鳴らす
-        SayIds = LiveOnly(PartyData.DelmezeIds), NoMore = "この先の起爆なし",
-        Bomb = true, MoveKeys = new[] { "call", "scramble", "brilliant" },
-        Guide =
-        {
-            G(new[] { "コール", "コールサファイア" }, "コールサファイア"),
-            G(new[] { "スクランブル", "スクランブルサファイア" }, "スクランブルサファイア"),
-            G(new[] { "ブリリアント", "ブリリアントサファイア" }, "ブリリアントサファイア"),
-        },
-        Names = { { "call", "コールサファイア" }, { "scramble", "スクランブルサファイア" }, { "brilliant", "ブリリアントサファイア" } },
-        ButtonNames = { { "call", "コール" }, { "scramble", "スクランブル" }, { "brilliant", "ブリリアント" } },
-        Voice =
-        {
-            { "call", new[] { "コールサファイア", "コール" } },
-            { "scramble", new[] { "スクランブルサファイア", "スクランブル" } },
-            { "brilliant", new[] { "ブリリアントサファイア", "ブリリアント" } },
-        },
-    };
-
-    /// <summary>ザオトーンの出現</summary>
-    public static readonly ToolDef Scorpide = new ToolDef
-    {
-        Id = "scorpide", Title = "ザオトーンタイマー", Short = "ザオトーン", HomeName = "ザオトーンタイマー", DataFile = "zaoton.json",
-        DefaultStrength = "4", KeepPast = 1, FightMax = 100, NoMore = "待機中",
-        Zao = true, NoAppear = true, SpeakAfter = 10, SpeakBeeps = true,
-        MoveKeys = new[] { "zaoton" },
-        Names = { { "zaoton", "ザオトーン" } },
-        ButtonNames = { { "zaoton", "ザオトーン" } },
-        Voice = { { "zaoton", new[] { "ザオトーン", "ザオトーンアビス", "アビス", "ザオトン" } } },
-        Speak = { { "zao", "p13" } },
-        Guide =
-        {
-            G(new[] { "ザオトーン", "ザオトーンアビス", "アビス" }, "ザオトーン"),
-        },
-    };
-
-    /// <summary>選べる打法すべて</summary>
-    public static readonly ToolDef[] All = { Rube, Delmeze, Scorpide };
-
-    public static ToolDef ById(string id)
-    {
-        // Unknown or null ids give Delmeze, so saved settings never leave the tool unset.
-        return All.FirstOrDefault(t => t.Id == id) ?? Delmeze;   // 知らない id ならデルメゼ
-    }
-    public StrengthDef Strength(string id)
-    {
-        // Falls back to DefaultStrength, then to the first entry. At least one strength must be
-        // loaded.
-        return Strengths.FirstOrDefault(s => s.Id == id) ?? Strengths.FirstOrDefault(s => s.Id == DefaultStrength) ?? Strengths[0];
-    }
-    /// <summary>強さと打法から戦闘タイマーを作る</summary>
-    public ITimer CreateTimer(StrengthDef s)
-    {
-        // Zao is checked first, so it wins over Bomb if both are set.
-        if (Zao) return new ZaoTimer(s);
-        return Bomb ? (ITimer)new BombTimer(s) : new RubeTimer(s);
+        var list = new List<double>();
+        // A non-array value is ignored and yields an empty list.
+        if (m.TryGetValue(k, out var v) && v is object[] a) foreach (var x in a) list.Add(ToD(x));
+        return list;
     }
 
-    /// <summary>印の文言（ギミック名 + 出現）</summary>
-    public string AppearText(Item f)
+    static List<string> Strs(Dictionary<string, object> m, string k)
     {
-        if (Zao) return f.Label;
-        if (Bomb) return "起爆";
-        return LabelText(f) + " 出現";
-    }
-    /// <summary>印の文言（ギミック名）</summary>
-    public string NextText(Item f)
-    {
-        if (Zao) return f.Label;
-        // Zao and Bomb ignore Tag. Only Rube shows it, through LabelText.
-        return Bomb ? "起爆まで" : LabelText(f);
-    }
-    public static string LabelText(Item f)
-    {
-        // An empty Tag adds no brackets.
-        return string.IsNullOrEmpty(f.Tag) ? f.Label : f.Label + "（" + f.Tag + "）";
+        var list = new List<string>();
+        if (m.TryGetValue(k, out var v) && v is object[] a) foreach (var x in a) list.Add(Convert.ToString(x));
+        return list;
     }
 }
