@@ -7,13 +7,13 @@ using System.Speech.AudioFormat;
 using System.Speech.Recognition;
 
 /// <summary>
-/// Always-listening half (05_plan.md §10). The fast lane is the default: a grammar
+/// Always-listening half. The fast lane is the default: a grammar
 /// that can ONLY produce commands decides at the earliest SpeechHypothesized, while
 /// full SpeechRecognized still speaks for the careful set.
 /// </summary>
 class Voice : IDisposable
 {
-    public static System.Speech.Recognition.RecognizerInfo Japanese()
+    public static RecognizerInfo Japanese()
     {
         try
         {
@@ -30,7 +30,7 @@ class Voice : IDisposable
     public double MaxGain = 3.4;
 
     /// <summary>Live loudness tuning. Applies immediately to the open mic stream and to the running
-    /// engine — no restart, so a raise is a raise at once (testing/05_reference.md §2 #17).</summary>
+    /// engine — no restart, so a raise is a raise at once.</summary>
     public void Tune(double strict, int engineReject, double maxGain)
     {
         Strict = strict;
@@ -59,7 +59,7 @@ class Voice : IDisposable
     public string MicLabel { get; private set; }    // which microphone we actually listen through
     public bool MicMissing { get; private set; }    // the selected one was gone — we used Windows' default
 
-    /// <summary>6.3: the gate, not the guess. A fast (say_*) command needs real evidence — the grammar
+    /// <summary>The gate, not the guess. A fast (say_*) command needs real evidence — the grammar
     /// path can hand one any phrase with the fast word in it.</summary>
     public const double FastMin = 0.5;
 
@@ -79,9 +79,9 @@ class Voice : IDisposable
 
     /// <summary>
     /// micName: the microphone to listen through — the browser's chosen device,
-    /// named so we can find it again (04_implementation.md §11.9).
+    /// named so we can find it again.
     /// </summary>
-    // QUEST.md §13.10: the voice loads only the words its tool and its current party need.
+    // The voice loads only the words its tool and its current party need.
     // Division=all is one command with ten subjects — speaking it says nothing, and any party
     // line would ask for a member that ten worlds share.
     public string Start(ToolDef tool, bool withMic = true, string micName = null, bool callsOnly = false)
@@ -97,7 +97,7 @@ class Voice : IDisposable
         {
             engine = new SpeechRecognitionEngine(ji);
             foreach (var g in MakeGrammars(tool, ji.Culture, callsOnly)) engine.LoadGrammar(g);
-            // DespLite: trim dead air at the utterance tail (default silence ~0.7s).
+            // Trim dead air at the utterance tail (default silence ~0.7s).
             engine.EndSilenceTimeout = TimeSpan.FromSeconds(0.15);
             engine.EndSilenceTimeoutAmbiguous = TimeSpan.FromSeconds(0.3);
             // Engine-layer rejection: pure crowd noise must not even raise
@@ -123,10 +123,10 @@ class Voice : IDisposable
             // device in the foreground at once (MicStream.Open); from then on the
             // recognizer gets the stream through a seam that swallows the settling
             // silence, so it is handed one clean stream the second it opens — which is
-            // what lets it keep up with the game afterwards (testing/04_reference.md §5 #13).
+            // what lets it keep up with the game afterwards.
             if (!withMic)
             {
-                // the voice test (§8) — let the system mic serve us
+                // the voice test — let the system mic serve us
                 engine.SetInputToNull();
                 return null;
             }
@@ -134,8 +134,7 @@ class Voice : IDisposable
             // the live loudness — read when the device opens, editable from /quest/ anytime
             mic.Gain.MaxGain = MaxGain;
             // No label, no mic: if the named device will not open we use Windows' default
-            // rather than fail — but we REMEMBER it, and say so
-            // (testing/04_reference.md §5 #15; 05_plan.md §10.3).
+            // rather than fail — but we REMEMBER it, and say so.
             if (mic.Open(micName) == null)
             {
                 engine.SetInputToAudioStream(mic,
@@ -183,7 +182,7 @@ class Voice : IDisposable
         // Judge each contained command on its own evidence the moment it appears:
         // the move word lives inside a fast command — set-level confidence is
         // diluted by that overlapping bridge and the word is missed, so walks
-        // never answered (testing/05_reference.md §2 #18).
+        // never answered.
         foreach (var key in KeysOf(r))
         {
             // Move keys never fire from a hypothesis. They wait for the final result.
@@ -221,7 +220,7 @@ class Voice : IDisposable
     void Accept(RecognitionResult r)
     {
         // Every command inside the utterance, independently — including in the
-        // final result, so overlap between keys never hides one (QUEST.md §6.7).
+        // final result, so overlap between keys never hides one.
         foreach (var key in KeysOf(r))
         {
             int k;
@@ -236,7 +235,7 @@ class Voice : IDisposable
 
     // A command fires in the real world the moment we cross the threshold, before the
     // utterance ends — so the command belongs at the moment the player SPOKE it, not
-    // left speech later (defect #5, 05_plan.md §10.8; §9). r.Audio.AudioPosition is
+    // left speech later. r.Audio.AudioPosition is
     // when we understood, so StartTime is when they spoke. Use it only when it is right:
     // it slips on a long utterance, so trust it only while it still sits in
     // [now-6s, now]; out of that range it is garbage, and we fall back to a beat
@@ -244,22 +243,21 @@ class Voice : IDisposable
     void Fire(string key, RecognitionResult r)
     {
         uttFired.Add(key);
-        var nowu = DateTime.UtcNow;
+        var now = DateTime.UtcNow;
         // This is the fallback stamp, 0.8 seconds before now, used when the audio clock gives
         // nothing or gives a time outside the window.
-        DateTime at = nowu.AddSeconds(-0.8);
+        DateTime at = now.AddSeconds(-0.8);
         try
         {
             if (r.Audio != null)
             {
                 // with the mic, the engine's audio clock is the mic stream's own clock —
                 // map it onto the user's clock instead of trusting the engine's wall time
-                // (testing/03_reference.md §5)
                 var spoke = mic != null ? mic.TimeAt(r.Audio.AudioPosition)
                                         : (DateTime?)r.Audio.StartTime.ToUniversalTime();
                 // future = timestamp skew; >6s past = a drifting mic clock, or an
                 // utterance that simply ran long. Either way use the threshold.
-                if (spoke.HasValue && spoke.Value <= nowu && (nowu - spoke.Value).TotalSeconds < 6) at = spoke.Value;
+                if (spoke.HasValue && spoke.Value <= now && (now - spoke.Value).TotalSeconds < 6) at = spoke.Value;
             }
         }
         catch { }
@@ -280,8 +278,7 @@ class Voice : IDisposable
 
     /// <summary>Test harness: run one recording through the real grammar
     /// and return the first accepted command and when its final result
-    /// completed, measured on the recording's own timeline
-    /// (testing/03_reference.md §2 #5) — null if nothing accepted.</summary>
+    /// completed, measured on the recording's own timeline — null if nothing accepted.</summary>
     public static string TestRecognize(ToolDef tool, Stream input, double strict, int engineReject, out double startSec)
     {
         List<string> _;
@@ -302,14 +299,13 @@ class Voice : IDisposable
             e.EndSilenceTimeout = TimeSpan.FromSeconds(0.15);
             e.EndSilenceTimeoutAmbiguous = TimeSpan.FromSeconds(0.3);
             // the recognizer must hear what the actual microphone gives it — with the mic
-            // the stream goes through the §5.1 gain AND Hypothesized may arrive BEFORE
+            // the stream goes through the gain AND Hypothesized may arrive BEFORE
             // Recognized (the test's prediction order is taken from the latter)
-            // (testing/03_reference.md §5 #9)
             try { e.UpdateRecognizerSetting("CFGConfidenceRejectionThreshold", engineReject); }
             catch { }
             e.SetInputToAudioStream(input, new SpeechAudioFormatInfo(16000, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
             // ManualResetEventSlim.Set prior to Wait is safe; no reset-after-set anywhere —
-            // the explicit-null pattern avoided that race (testing/03_reference.md §2 #5).
+            // the explicit-null pattern avoided that race.
             string got = null;
             double at = -1;
             var seq = new List<string>();
@@ -317,17 +313,16 @@ class Voice : IDisposable
             // RecognizeCompleted sets it after this call has returned.
             var done = new System.Threading.ManualResetEventSlim(false);
             // judged per command like the live path: the before/after verdict
-            // must measure what a player hears (testing/03_reference.md)
-            var start = strict;   // harness override
+            // must measure what a player hears
             Action<RecognitionResult> take = r =>
             {
                 // Only the first accepted result counts. Later results are ignored once got is
                 // set.
                 if (got != null || r == null || r.Semantics == null) return;
-                var danger = r.Semantics.ContainsKey("fast");
+                var fast = r.Semantics.ContainsKey("fast");
                 // Same gate as Usable, but with the harness's strict value instead of the
                 // instance's.
-                if (danger ? r.Confidence < Math.Max(start, FastMin) : !r.Semantics.ContainsKey("move") || r.Confidence < start) return;
+                if (fast ? r.Confidence < Math.Max(strict, FastMin) : !r.Semantics.ContainsKey("move") || r.Confidence < strict) return;
                 seq = KeysOf(r);
                 // KeysOf always has at least one entry here, because the gate required a fast or
                 // move key.
@@ -362,7 +357,7 @@ class Voice : IDisposable
         return list;
     }
 
-    // The fast lane: their own phrases, spoken bare (ReadyCheck§6.3 — no wake
+    // The fast lane: their own phrases, spoken bare (no wake
     // word for what is safe at any speed).
     static bool IsFastKey(string key)
     {
@@ -371,10 +366,10 @@ class Voice : IDisposable
         return key.StartsWith("say_") && PartyData.Fast.ContainsKey(key) && ToolDef.SayOn(key.Substring(4));
     }
 
-    /// <summary>NOT_ALMIGHTY + QUEST.md §13.10: the grammar of EXACTLY this tool and its current
+    /// <summary>The grammar of EXACTLY this tool and its current
     /// party. Division=all means one command with ten subjects — it answers to no spoken phrase
     /// and is reachable by click only. This is the whole reason a 100+-line party needs no 5,000
-    /// line list thrown away (QUEST.md §13.9).</summary>
+    /// line list thrown away.</summary>
     public static Grammar MakeGrammar(ToolDef tool, CultureInfo culture, bool callsOnly = false)
     {
         var choices = new Choices();
@@ -386,12 +381,12 @@ class Voice : IDisposable
                 choices.Add(new GrammarBuilder(new SemanticResultValue(p, kv.Key)));
                 phrases.Add(p);
             }
-        // Utterance Confirmation / bleed gating (ReadyCheck§6.3): when the active world is
+        // Utterance Confirmation / bleed gating: when the active world is
         // split by division=, only that party's command phrases join the grammar — Twilight
         // Time talk is swallowed nowhere near another world's ears.
         // A private quest ("w48") speaks with the player's own words, not the Division's.
         var party = callsOnly ? "party" : tool.Id;
-        // the spoken lines online friends ask for (testing/05_reference.md §2 #15)
+        // the spoken lines online friends ask for
         foreach (var kv in ToolDef.CommandVoice)
             if (kv.Key.StartsWith("say_")
                 && (!ToolDef.SayOn(kv.Key.Substring(4)) || !PartyData.On(party, kv.Key.Substring(4)))) continue;
@@ -463,7 +458,7 @@ class Voice : IDisposable
 
     /// <summary>Scripted rendition: inject the same words the microphone would
     /// have given the engine, through the full pipeline.</summary>
-    // 実際の道具と聞き取り列を通す試験口（testing/03_reference.md §2 #6）。
+    // 実際の道具と聞き取り列を通す試験口。
     public List<string> TestPipeline(ToolDef tool, Stream input, List<string> logged)
     {
         // This stops the live engine, so the harness and the live path never share the utterance
@@ -472,15 +467,15 @@ class Voice : IDisposable
         var order = new List<string>();
         var ji = Japanese();
         if (ji == null) return order;
-        Action<string, DateTime, string> hh = (k, at, raw) => order.Add(k);
-        Action<string, string, string, double> ll = (raw, keys, reason, conf) =>
+        Action<string, DateTime, string> onHeard = (k, at, raw) => order.Add(k);
+        Action<string, string, string, double> onLogged = (raw, keys, reason, conf) =>
         {
             if (logged != null) logged.Add(reason + "|" + keys + "|" + raw);
         };
         // The handlers are attached only for this run and are always removed in finally, even if
         // recognition throws.
-        Heard += hh;
-        Logged += ll;
+        Heard += onHeard;
+        Logged += onLogged;
         try
         {
             using (var e = new SpeechRecognitionEngine(ji))
@@ -505,7 +500,7 @@ class Voice : IDisposable
                 done.Wait(TimeSpan.FromSeconds(20));
             }
         }
-        finally { Heard -= hh; Logged -= ll; }
+        finally { Heard -= onHeard; Logged -= onLogged; }
         return order;
     }
     public static string RecognizeAudio(ToolDef tool, byte[] pcm, double strict, int engineReject)
@@ -515,7 +510,7 @@ class Voice : IDisposable
     }
 
     /// <summary>
-    /// Test-only synthetic utterance (same CFG as real microphone audio: the §5.1
+    /// Test-only synthetic utterance (same CFG as real microphone audio: the
     /// gain and the settling seam are the detectors' problem, not the CFG's).
     /// </summary>
     public string Emulate(string text)
@@ -546,7 +541,6 @@ class Voice : IDisposable
             catch { }
     }
 
-    // Explicit Stop at quit is the contract that actually bounds exit
-    // (03_plan.md §2; testing/03_reference.md §2 #4). No finalizer: it blocked exit.
+    // Explicit Stop at quit is the contract that actually bounds exit. No finalizer: it blocked exit.
     public void Dispose() { Stop(); }
 }
