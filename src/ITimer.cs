@@ -16,6 +16,6 @@ interface ITimer
     /// <summary>
     /// What Dump returns is meant to be passed back to Restore.
     /// </summary>
-    System.Collections.Generic.Dictionary<string, object> Dump();   // persistence: QUEST.md §13.1 — resume after a restart
-    void Restore(System.Collections.Generic.Dictionary<string, object> s);
+    Dictionary<string, object> Dump();   // persistence: resume after a restart
+    void Restore(Dictionary<string, object> s);
 }
