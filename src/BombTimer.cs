@@ -36,12 +36,12 @@ class BombTimer : ITimer
     {
         MoveDef m;
         if (!moves.TryGetValue(key, out m)) return false;
-        var lista = uses.Get(key) ?? new List<Use>();
+        var list = uses.Get(key) ?? new List<Use>();
         // 間隔で繰り返すワザを使い直したら、前の分はそこで終わらせます。
-        if (m.Every > 0) foreach (var u in lista) EndUse(u, t);
-        lista.Add(new Use(t));
-        while (lista.Count > 12) lista.RemoveAt(0);
-        uses.Set(key, lista);
+        if (m.Every > 0) foreach (var u in list) EndUse(u, t);
+        list.Add(new Use(t));
+        while (list.Count > 12) list.RemoveAt(0);
+        uses.Set(key, list);
         ApplyStops(key, t);
         return true;
     }
@@ -107,7 +107,7 @@ class BombTimer : ITimer
                         if (d == null || !d.ContainsKey("t0")) continue;
                         double? t0 = Uses.Num(d["t0"]);
                         if (t0 == null) continue;
-                        var u = new Use((double)t0);
+                        var u = new Use(t0.Value);
                         object e;
                         if (d.TryGetValue("end", out e)) u.End = Uses.Num(e);
                         l.Add(u);
@@ -122,7 +122,7 @@ class BombTimer : ITimer
                 double? t = Uses.Num(kv.Value);
                 // Stops are replayed from the saved marks, while the saved End values are kept as
                 // they are.
-                if (moves.ContainsKey(kv.Key) && t != null) ApplyStops(kv.Key, (double)t);
+                if (moves.ContainsKey(kv.Key) && t != null) ApplyStops(kv.Key, t.Value);
             }
     }
 

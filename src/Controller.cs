@@ -58,7 +58,7 @@ class Controller
         double wait = left - need;                                           // 予定の直前から待つ分
         // Up to 0.25 s late is tolerated. The previous line must finish within the wait plus 0.05
         // s, or the line is dropped.
-        if (wait < -0.25 || busyFor > System.Math.Max(0, wait) + 0.05) return -2; // 間がない
+        if (wait < -0.25 || busyFor > Math.Max(0, wait) + 0.05) return -2; // 間がない
         return Math.Max(0, wait);
     }
 

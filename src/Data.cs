@@ -51,10 +51,9 @@ static class Data
         var strengths = (Dictionary<string, object>)root["strengths"];
         // Clearing first makes a reload replace the strengths instead of appending to them.
         tool.Strengths.Clear();
-        var nameOrder = StringComparer.Ordinal;
         // Ordinal key order keeps the strength list order the same whatever order the JSON objects
         // arrive in.
-        foreach (var kv in Enumerable.OrderBy(strengths, k => k.Key, nameOrder))
+        foreach (var kv in strengths.OrderBy(k => k.Key, StringComparer.Ordinal))
         {
             var sm = (Dictionary<string, object>)kv.Value;
             var s = new StrengthDef

@@ -175,14 +175,14 @@ internal class PartyLink {
         }
         foreach (string id in say) SendRaw("{\"type\":\"say\",\"id\":\"" + id + "\"}");
         foreach (var m in drained) {
-            var out0 = new Dictionary<string, object>(m);
+            var outgoing = new Dictionary<string, object>(m);
             // Press carries its local clock time; it is converted at send time with the newest
             // offset and the local field is stripped so only server time goes out.
-            if (Convert.ToString(out0["type"]) == "press") {
-                out0["t"] = ToServer(Convert.ToDouble(out0["local"]));
-                out0.Remove("local");
+            if (Convert.ToString(outgoing["type"]) == "press") {
+                outgoing["t"] = ToServer(Convert.ToDouble(outgoing["local"]));
+                outgoing.Remove("local");
             }
-            SendRaw(new JavaScriptSerializer().Serialize(out0));
+            SendRaw(new JavaScriptSerializer().Serialize(outgoing));
         }
     }
 

@@ -31,7 +31,7 @@ internal static class Program
                                 "ギミックタイマー", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 // If the update fails, the current installed copy is started again so the user is
                 // not left with nothing running.
-                try { if (System.IO.File.Exists(Installer.Exe))
+                try { if (File.Exists(Installer.Exe))
                           System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Installer.Exe) { UseShellExecute = false }); } catch {}
                 return 1;
             }

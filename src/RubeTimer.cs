@@ -25,14 +25,14 @@ class RubeTimer : ITimer
         int n = m.Gaps.Count;
         if (n == 0) return 0;
         if (i < n) return m.Gaps[i];
-        int L = m.GapLoop;
+        int loop = m.GapLoop;
         // When GapLoop is out of range, the whole list repeats. With gaps [5,7,9], index 4 gives
         // 7.
-        if (L < 0 || L >= n) return m.Gaps[i % n];
-        int M = n - L;
+        if (loop < 0 || loop >= n) return m.Gaps[i % n];
+        int repeat = n - loop;
         // Otherwise only the tail from GapLoop repeats. With gaps [5,7,9] and GapLoop 1, index 3
         // gives 7 and index 4 gives 9.
-        return m.Gaps[L + (i - L) % M];
+        return m.Gaps[loop + (i - loop) % repeat];
     }
 
     /// <summary>起点u・k回済みから、きっかり k 回目の起こる時刻。</summary>
@@ -155,7 +155,7 @@ class RubeTimer : ITimer
                         var d = x as Dictionary<string, object>;
                         // An entry may be either an object with t0 or a bare number.
                         double? t = (d != null && d.ContainsKey("t0")) ? Uses.Num(d["t0"]) : Uses.Num(x);
-                        if (t != null) l.Add(new Use((double)t));
+                        if (t != null) l.Add(new Use(t.Value));
                     }
                     uses.Set(kv.Key, l);
                 }
@@ -163,7 +163,7 @@ class RubeTimer : ITimer
             foreach (var kv in (Dictionary<string, object>)raw)
             {
                 double? t = Uses.Num(kv.Value);
-                if (moves.ContainsKey(kv.Key) && t != null) marks[kv.Key] = (double)t;
+                if (moves.ContainsKey(kv.Key) && t != null) marks[kv.Key] = t.Value;
             }
     }
 }

@@ -35,9 +35,9 @@ internal class Settings
     public static string DirOverride;
     public static string Dir
     {
-        get { return DirOverride ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DQXApp"); }
+        get { return DirOverride ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DQXApp"); }
     }
-    private static string FilePath { get { return System.IO.Path.Combine(Dir, "settings.json"); } }
+    private static string FilePath { get { return Path.Combine(Dir, "settings.json"); } }
 
     // 百分率(0〜100)を声の感度(0.30〜1.00)へ。50%が0.90に当たる。
     public static double SensFromLevel(int level)
@@ -96,8 +96,8 @@ internal class Settings
                          : (Bool(o, "callOn", true) ? "e1" : "off");
             s.PartyCode = Str(o, "partyCode", s.PartyCode);
             s.PartyToken = Str(o, "partyToken", s.PartyToken);
-            string heard01 = Str(o, "heardId", "");
-            s.HeardId = System.Text.RegularExpressions.Regex.IsMatch(heard01, "^[a-z0-9]{8,32}$") ? heard01 : "";
+            string heardId = Str(o, "heardId", "");
+            s.HeardId = Regex.IsMatch(heardId, "^[a-z0-9]{8,32}$") ? heardId : "";
             // The voiceSens2 and voiceSens3 flags are written by every Save, so each default
             // migration runs once; the order matters, since 0.8 becomes 0.90 and then 0.94.
             if (!Bool(o, "voiceSens2", false) && Math.Abs(s.VoiceSens - 0.8) < 1e-6) s.VoiceSens = 0.90; // 0.8は前の版の既定だった
@@ -148,7 +148,7 @@ internal class Settings
             if (File.Exists(FilePath)) File.Delete(FilePath);
             File.Move(tmp, FilePath);
         }
-        catch (Exception e) { try { File.AppendAllText(System.IO.Path.Combine(Dir, "error.txt"), DateTime.Now.ToString("s") + " 設定の保存に失敗: " + e.GetType().Name + " " + e.Message + Environment.NewLine); } catch { } }
+        catch (Exception e) { try { File.AppendAllText(Path.Combine(Dir, "error.txt"), DateTime.Now.ToString("s") + " 設定の保存に失敗: " + e.GetType().Name + " " + e.Message + Environment.NewLine); } catch { } }
     }
 
     private static string Str(Dictionary<string, object> d, string k, string def) { object v; return d.TryGetValue(k, out v) && v is string ? (string)v : def; }
@@ -166,7 +166,7 @@ internal class Settings
 // 道具ごとの途中経過の置き場。強さが同じときだけ読み戻す。
 internal static class FightStore
 {
-    private static string FilePath(ToolDef t) { return System.IO.Path.Combine(Settings.Dir, "state-" + t.Id + ".json"); }
+    private static string FilePath(ToolDef t) { return Path.Combine(Settings.Dir, "state-" + t.Id + ".json"); }
 
     public static void Save(ToolDef t, string strength, double saved, Dictionary<string, object> state)
     {
