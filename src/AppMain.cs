@@ -19,7 +19,7 @@ class AppMain : ApplicationContext {
     private readonly Voice voice = new Voice();
     private readonly Overlay overlay;
     private readonly Hotkeys hotkeys;
-    private readonly System.Collections.Generic.HashSet<int> keyFailed = new System.Collections.Generic.HashSet<int>();
+    private readonly HashSet<int> keyFailed = new HashSet<int>();
     public readonly HeardLog Heard;
     private readonly NotifyIcon tray;
     private SettingsForm settingsForm;
@@ -71,7 +71,7 @@ class AppMain : ApplicationContext {
         voice.Logged += (raw, keys, reason, conf) => Invoke(() => Heard.Record(AtCalls ? "party" : Ctrl.Tool.Id, raw, keys, reason, conf, S.VoiceSens));
         Ctrl.Party = Party;
         Party.State += st => Invoke(() => OnPartyState(st));
-        Party.StatusChanged += s0 => Invoke(RefreshParty);
+        Party.StatusChanged += status => Invoke(RefreshParty);
         Party.ErrorCode += c => Invoke(() => OnPartyError(c));
         Party.Said += id => Invoke(() => OnPartySaid(id));
         Party.Delivered += (id, n) => Invoke(() => OnPartyDelivered(id, n));
@@ -113,7 +113,7 @@ class AppMain : ApplicationContext {
         // Test mode stops here: no tray, timers, voice, party rejoin or update check.
         if (test) { overlay.CreateControl(); return; }
         overlay.Show();
-        overlay.Refresh2();
+        overlay.RefreshView();
 
         // ライセンスは起動してすぐに一度、あとは1分ごとに見直す
         var licFirst = new Timer { Interval = 300 };
@@ -176,7 +176,7 @@ class AppMain : ApplicationContext {
         UpdateStatus = "確認しています…";
         RefreshSettingsStatus();
         System.Threading.ThreadPool.QueueUserWorkItem(_ => {
-            UpdateResult r = Updater.Check("1.14.1", null, null, null);
+            UpdateResult r = Updater.Check(Installer.Version, null, null, null);
             Invoke(() => {
                 checking = false;
                 // Only a completed check (available or up to date) records the time. Failures
@@ -191,14 +191,14 @@ class AppMain : ApplicationContext {
                         tray.ShowBalloonTip(6000, "ギミックタイマー", "新しい版 " + r.Info.Version + " があります（ウィンドウの「更新」）", ToolTipIcon.Info);
                     }
                 } else if (r.State == UpdateResult.Kind.None) {
-                    UpdateStatus = "最新です（1.14.1）";
-                    if (manual) Notify("いまの版が最新です（1.14.1）。");
+                    UpdateStatus = "最新です（" + Installer.Version + "）";
+                    if (manual) Notify("いまの版が最新です（" + Installer.Version + "）。");
                 } else {
                     UpdateStatus = r.Error;
                     if (manual) Notify("更新を確認できませんでした。" + r.Error);
                 }
                 RefreshSettingsStatus();
-                overlay.Refresh2();
+                overlay.RefreshView();
             });
         });
     }
@@ -272,7 +272,7 @@ class AppMain : ApplicationContext {
 
     private void ApplyLicense() {
         EnsureAllowedStrength();
-        overlay.Refresh2();
+        overlay.RefreshView();
         if (settingsForm != null && !settingsForm.IsDisposed) settingsForm.RefreshStatus();
         if (Lic.VersionBlocked && Installer.RunningInstalled && pendingUpdate == null) CheckForUpdate(false);
     }
@@ -332,7 +332,7 @@ class AppMain : ApplicationContext {
         if (!Ctrl.HasMove(key)) return;
         string locked = LockText;
         // A locked press shows the lock text and its hint for 4 and records nothing.
-        if (locked != null) { Ctrl.Say(locked + "（" + LockHint + "）", 4); overlay.Refresh2(); return; }
+        if (locked != null) { Ctrl.Say(locked + "（" + LockHint + "）", 4); overlay.RefreshView(); return; }
         if (Ctrl.Press(key, toShow, byVoice)) overlay.Flash(key);
     }
     public void PressFromOverlay(string key) { PressKey(key, Controller.Clock(), false); }
@@ -353,7 +353,7 @@ class AppMain : ApplicationContext {
         LastHeard = text;
         if (key == "reset") { Ctrl.Reset(true); overlay.Flash("reset"); }
         else if (key.StartsWith("say_")) SpeakToParty(key.Substring(4), false);
-        else if (Ctrl.SelfEcho(key, Controller.ToClock(start))) { Ctrl.Say("この端末で鳴った声なので押しません", 2); overlay.Refresh2(); }
+        else if (Ctrl.SelfEcho(key, Controller.ToClock(start))) { Ctrl.Say("この端末で鳴った声なので押しません", 2); overlay.RefreshView(); }
         else PressKey(key, Controller.ToClock(start), true);
         if (settingsForm != null && !settingsForm.IsDisposed) settingsForm.RefreshStatus();
     }
@@ -362,20 +362,20 @@ class AppMain : ApplicationContext {
     public void SetStrength(string id) {
         // Party.Last being null means no room state has arrived yet. Until then a member may still
         // change strength locally.
-        if (Party.Active && Party.Last != null && !Party.Leader) { Ctrl.Say("強さはリーダーが決めます", 2); overlay.Refresh2(); return; }
+        if (Party.Active && Party.Last != null && !Party.Leader) { Ctrl.Say("強さはリーダーが決めます", 2); overlay.RefreshView(); return; }
         // While the version is blocked, the paid-plan message is skipped and the strength is set
         // as asked.
         if (!Allowed(Ctrl.Tool.Id, id) && !Lic.VersionBlocked) {
             StrengthDef st = Ctrl.Tool.Strength(id);
             Ctrl.Say("強さ" + st.Name + "は有料プランで使えます（設定 → ライセンス）", 4);
-            overlay.Refresh2();
+            overlay.RefreshView();
             return;
         }
         Ctrl.SetStrength(id);
         // Only reaches the room after the leader check above, so members never send strength.
         if (Party.Active) Party.Send(new Dictionary<string, object> { { "type", "strength" }, { "strength", id } });
         Ctrl.Say("強さ" + Ctrl.Strength.Name, 2);
-        overlay.Refresh2();
+        overlay.RefreshView();
         if (settingsForm != null && !settingsForm.IsDisposed) settingsForm.RefreshStatus();
     }
 
@@ -411,7 +411,7 @@ class AppMain : ApplicationContext {
         ApplyHotkeys();
         if (S.Voice && VoiceAvailable) StartVoice();
         overlay.ApplySize();
-        overlay.Refresh2();
+        overlay.RefreshView();
         if (settingsForm != null && !settingsForm.IsDisposed) settingsForm.RefreshStatus();
     }
     public void OpenCalls() {
@@ -421,7 +421,7 @@ class AppMain : ApplicationContext {
         ApplyHotkeys();
         if (S.Voice && VoiceAvailable) StartVoice();
         overlay.ApplySize();
-        overlay.Refresh2();
+        overlay.RefreshView();
         if (settingsForm != null && !settingsForm.IsDisposed) settingsForm.RefreshStatus();
     }
 
@@ -470,7 +470,7 @@ class AppMain : ApplicationContext {
         S.Save();
         if (S.Voice) { if (!AtHome) StartVoice(); }
         else { voice.Stop(); Ctrl.Say("音声認識: オフ", 2); }
-        overlay.Refresh2();
+        overlay.RefreshView();
         if (settingsForm != null && !settingsForm.IsDisposed) settingsForm.RefreshStatus();
     }
     /// <summary>マイクの名前（聞いているときだけ）</summary>
@@ -490,7 +490,7 @@ class AppMain : ApplicationContext {
         keyFailed.Clear();
         hotkeys.UnregisterAll();
         // Home and the calls page register no hotkeys at all.
-        if (AtHome || AtCalls) { overlay.Refresh2(); return; }
+        if (AtHome || AtCalls) { overlay.RefreshView(); return; }
         string[] keys = { "", S.Key1, S.Key2, S.Key3, S.KeyReset };
         int mv = Ctrl.Tool.MoveKeys.Length;
         for (int slot = 1; slot <= 4; slot++) {
@@ -498,7 +498,7 @@ class AppMain : ApplicationContext {
             if (slot <= 3 && slot > mv) continue;       // 使わない足のキーは登録しない
             if (!hotkeys.Register(slot, keys[slot])) keyFailed.Add(slot);
         }
-        overlay.Refresh2();
+        overlay.RefreshView();
     }
 
     // ---------- パーティー ----------
@@ -525,7 +525,7 @@ class AppMain : ApplicationContext {
         return true;
     }
     private void RefreshParty() {
-        overlay.Refresh2();
+        overlay.RefreshView();
         if (partyForm != null && !partyForm.IsDisposed) partyForm.RefreshUi();
     }
     /// <summary>部屋を作って入る。いまの画面と押した記録を持ち込む</summary>
@@ -606,7 +606,7 @@ class AppMain : ApplicationContext {
             if (Party.Active) {
                 LeaveParty();
                 Ctrl.Say("解散できませんでした（退室だけしました）", 4);
-                overlay.Refresh2();
+                overlay.RefreshView();
             }
         };
         t.Start();
@@ -675,12 +675,12 @@ class AppMain : ApplicationContext {
                 t.Stop(); t.Dispose();
                 sayWait.Remove(id);
                 Ctrl.Say("声\u3000" + text + "（届けられませんでした。つながりを確かめてください）", 4);
-                overlay.Refresh2();
+                overlay.RefreshView();
             };
             sayWait[id] = t;
             t.Start();
         }
-        overlay.Refresh2();
+        overlay.RefreshView();
     }
     private void OnPartyDelivered(string id, int n) {
         string text;
@@ -689,7 +689,7 @@ class AppMain : ApplicationContext {
         // Delivery cancels the timer so the failure message never follows a success.
         if (sayWait.TryGetValue(id, out t)) { t.Stop(); t.Dispose(); sayWait.Remove(id); }
         Ctrl.Say("声\u3000" + text + " → " + (n > 0 ? n + "人に届けました" : "ほかに誰もいません"), 3);
-        overlay.Refresh2();
+        overlay.RefreshView();
     }
     private void OnPartySaid(string id) {
         if (!ToolDef.SayOn(id)) return;
@@ -699,7 +699,7 @@ class AppMain : ApplicationContext {
         CallsHeard = text;
         // The call stays in the status area for 3 clock units.
         CallsHeardUntil = Controller.Clock() + 3;
-        overlay.Refresh2();
+        overlay.RefreshView();
         // The echo window opens before playback starts, so the microphone picking up this sound is
         // not sent back.
         echoUntil = Controller.Clock() + 1.6;
@@ -708,7 +708,7 @@ class AppMain : ApplicationContext {
     private void OnPartyError(string code) {
         if (code == "leader-only") Ctrl.Say("リーダーの操作・音声だけ反映されます", 2);
         else if (code == "nothing") Ctrl.Say("声\u3000取り消すものがありません", 3);
-        overlay.Refresh2();
+        overlay.RefreshView();
     }
 
     /// <summary>表示を描き直すかどうかの目印</summary>
@@ -726,7 +726,7 @@ class AppMain : ApplicationContext {
         S.ClickThrough = on; S.Save();
         overlay.SetClickThrough(on);
         Ctrl.Say(on ? "表示だけ: クリックはゲームに通ります" : "ウィンドウのボタンを押せます", 3);
-        overlay.Refresh2();
+        overlay.RefreshView();
     }
 
     public void ApplyLook() {
@@ -735,7 +735,7 @@ class AppMain : ApplicationContext {
         overlay.SetClickThrough(S.ClickThrough);
     }
 
-    public void ShowOverlay() { if (!overlay.Visible) overlay.Show(); overlay.PlaceOnScreen(); overlay.Refresh2(); }
+    public void ShowOverlay() { if (!overlay.Visible) overlay.Show(); overlay.PlaceOnScreen(); overlay.RefreshView(); }
     public void HideOverlay() {
         overlay.Hide();
         tray.ShowBalloonTip(2500, "ギミックタイマー", "画面右下のアイコンで戻せます", ToolTipIcon.Info);
@@ -749,7 +749,7 @@ class AppMain : ApplicationContext {
         voice.Stop();
         ApplyHotkeys();
         overlay.ApplySize();                  // サイズを戻す
-        overlay.Refresh2();
+        overlay.RefreshView();
         if (settingsForm != null && !settingsForm.IsDisposed) settingsForm.RefreshStatus();
     }
 

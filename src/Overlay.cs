@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 /// <summary>
 /// いつも手前に出る枠なしの窓。ホーム（打法を選ぶ）と、打法のページ（カウントと押すボタン）を出す。
-/// 大きさは 倍率（設定）× DPI。表示は Refresh2 が、中身が変わったときだけ描き直す。
+/// 大きさは 倍率（設定）× DPI。表示は RefreshView が、中身が変わったときだけ描き直す。
 /// </summary>
 class Overlay : Form
 {
@@ -13,7 +13,7 @@ class Overlay : Form
     private readonly float dpi;
     private float k;                              // DPI × 設定の倍率
     private Font fS, fB, fT, fL, fC;              // 小・ボタン・見出し・ギミック名・カウント
-    private readonly Timer tick = new Timer();    // Render の delay ごとに Refresh2
+    private readonly Timer tick = new Timer();    // Render の delay ごとに RefreshView
     private readonly Timer flashT = new Timer { Interval = 250 };
     private Control lit;                          // 光らせているボタン
     private string pageSig, viewSig;             // 作り直し / 描き直しの目印
@@ -41,7 +41,7 @@ class Overlay : Form
         BackColor = Bg;
         Text = "ギミックタイマー";
         using (Graphics g = CreateGraphics()) dpi = g.DpiX / 96f;
-        tick.Tick += delegate { Refresh2(); };
+        tick.Tick += delegate { RefreshView(); };
         flashT.Tick += delegate { flashT.Stop(); if (lit != null && !lit.IsDisposed) lit.BackColor = Face; };
         FormClosed += delegate { tick.Dispose(); flashT.Dispose(); };
         ApplySize();
@@ -79,7 +79,7 @@ class Overlay : Form
         k = dpi * (float)app.S.Scale;
         fS = Px(12f); fB = Px(13f, true); fT = Px(15f, true); fL = Px(17f, true); fC = Px(44f, true, "Segoe UI");
         pageSig = null;
-        Refresh2();
+        RefreshView();
         PlaceOnScreen();
     }
 
@@ -95,7 +95,7 @@ class Overlay : Form
         Location = p;
     }
 
-    public void Refresh2()
+    public void RefreshView()
     {
         int delay;
         View v = app.Ctrl.Render(out delay);
@@ -113,7 +113,7 @@ class Overlay : Form
     /// <summary>押した・リセット・声のボタンを少しのあいだ光らせる</summary>
     public void Flash(string key)
     {
-        Refresh2();
+        RefreshView();
         Control c = Controls[key];
         if (c == null) return;
         if (lit != null && !lit.IsDisposed) lit.BackColor = Face;
@@ -251,10 +251,10 @@ class Overlay : Form
     {
         using (var b = new SolidBrush(v.Appear ? AppearBg : Box)) g.FillRectangle(b, r);
         int p = S(10f);
-        string lock1 = app.LockText;
-        if (lock1 != null)
+        string lockText = app.LockText;
+        if (lockText != null)
         {
-            T(g, lock1, fL, Orange, new Rectangle(r.X + p, r.Y + p, r.Width - p * 2, S(28f)));
+            T(g, lockText, fL, Orange, new Rectangle(r.X + p, r.Y + p, r.Width - p * 2, S(28f)));
             T(g, app.LockHint, fS, Sub, new Rectangle(r.X + p, r.Y + p + S(30f), r.Width - p * 2, S(36f)), TextFormatFlags.WordBreak);
             return;
         }

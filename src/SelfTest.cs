@@ -97,7 +97,7 @@ static class SelfTest
     static void Shot(AppMain a, string path)
     {
         var o = a.OverlayForTest;
-        o.Refresh2();
+        o.RefreshView();
         using (var b = new Bitmap(o.Width, o.Height))
         {
             o.DrawToBitmap(b, new Rectangle(0, 0, o.Width, o.Height));

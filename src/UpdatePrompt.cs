@@ -54,7 +54,7 @@ class UpdatePrompt : Form
         var box = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(18),
                                          ColumnCount = 1, AutoSize = true };
         box.Controls.Add(new Label {
-            Text = "新しい版 " + info.Version + " があります（いまは 1.14.1）",
+            Text = "新しい版 " + info.Version + " があります（いまは " + Installer.Version + "）",
             AutoSize = true, Font = new System.Drawing.Font("Yu Gothic UI", 12f, System.Drawing.FontStyle.Bold),
             Margin = new Padding(0, 0, 0, 8) });
         string notes = string.IsNullOrEmpty(info.Notes) ? "" : info.Notes + "\n\n";
