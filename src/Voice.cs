@@ -138,7 +138,7 @@ class Voice : IDisposable
             if (mic.Open(micName) == null)
             {
                 engine.SetInputToAudioStream(mic,
-                    new SpeechAudioFormatInfo(16000, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
+                    new SpeechAudioFormatInfo(MicStream.Rate, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
                 var defaultName = MicStream.DefaultDeviceName();
                 // The label prefers the opened device's name, then the named system default, then
                 // a bare default label.
@@ -303,7 +303,7 @@ class Voice : IDisposable
             // Recognized (the test's prediction order is taken from the latter)
             try { e.UpdateRecognizerSetting("CFGConfidenceRejectionThreshold", engineReject); }
             catch { }
-            e.SetInputToAudioStream(input, new SpeechAudioFormatInfo(16000, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
+            e.SetInputToAudioStream(input, new SpeechAudioFormatInfo(MicStream.Rate, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
             // ManualResetEventSlim.Set prior to Wait is safe; no reset-after-set anywhere —
             // the explicit-null pattern avoided that race.
             string got = null;
@@ -495,7 +495,7 @@ class Voice : IDisposable
                 var done = new System.Threading.ManualResetEventSlim(false);   // no kernel handle to release
                 e.RecognizeCompleted += (_, __) => done.Set();
                 e.SetInputToAudioStream(input,
-                    new SpeechAudioFormatInfo(16000, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
+                    new SpeechAudioFormatInfo(MicStream.Rate, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
                 e.RecognizeAsync(RecognizeMode.Multiple);
                 done.Wait(TimeSpan.FromSeconds(20));
             }
